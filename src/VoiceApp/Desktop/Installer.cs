@@ -32,7 +32,7 @@ public static class Installer
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "GoyGoy.lnk");
 
     public static bool IsRunningInstalled =>
-        string.Equals(Path.GetFullPath(Environment.ProcessPath ?? string.Empty), Path.GetFullPath(InstalledExe), StringComparison.OrdinalIgnoreCase);
+        string.Equals(Path.GetFullPath(Application.ExecutablePath), Path.GetFullPath(InstalledExe), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Kurulu değilse kendini kopyalayıp kurulu kopyadan yeniden başlatır ve true döner.</summary>
     public static bool InstallIfNeeded(string[] args)
@@ -40,7 +40,7 @@ public static class Installer
         if (IsRunningInstalled)
             return false;
 
-        var source = Environment.ProcessPath!;
+        var source = Application.ExecutablePath;
         CloseRunningInstances();
         Directory.CreateDirectory(InstallDir);
         // Dosya kilitliyse (ör. virüs taraması) yarım saniye arayla 10 kez yeniden dene.
@@ -55,7 +55,7 @@ public static class Installer
         RegisterUninstall();
 
         // Yalnızca davet bağlantıları iletilir; kurulu kopya kendini kurulu olarak tanır.
-        Process.Start(new ProcessStartInfo(InstalledExe) { UseShellExecute = false, Arguments = string.Join(' ', args.Select(a => "\"" + a + "\"")) });
+        Process.Start(new ProcessStartInfo(InstalledExe) { UseShellExecute = false, Arguments = string.Join(" ", args.Select(a => "\"" + a + "\"")) });
         return true;
     }
 
@@ -93,7 +93,7 @@ public static class Installer
         {
             try
             {
-                if (process.Id == Environment.ProcessId) continue;
+                if (process.Id == Process.GetCurrentProcess().Id) continue;
                 if (string.Equals(process.MainModule?.FileName, InstalledExe, StringComparison.OrdinalIgnoreCase))
                 {
                     process.CloseMainWindow();

@@ -26,7 +26,7 @@ internal static class Program
         var config = AppConfig.Load();
 
         // Taşınan / indirilen exe'lere arkasına gömülü URL → bağlantı otomatik, soru sorulmaz.
-        string? bundledUrl = DesktopTrailer.ReadFromFile(Environment.ProcessPath!);
+        string? bundledUrl = DesktopTrailer.ReadFromFile(Application.ExecutablePath);
         var normalizedBundled = AppConfig.NormalizeUrl(bundledUrl);
         if (normalizedBundled != null)
         {
