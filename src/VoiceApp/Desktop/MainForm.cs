@@ -122,6 +122,10 @@ public class MainForm : Form
     private static void OpenExternal(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch { }
+        catch
+        {
+            // Mono 6.8 finds xdg-open for a URL but never starts it.
+            try { Process.Start("xdg-open", "\"" + url + "\""); } catch { }
+        }
     }
 }
