@@ -50,12 +50,13 @@ public class ProgramTests
         using var sandbox = new Sandbox();
         Assert.True(sandbox.Run(sandbox.CopyApp("Downloads"), string.Empty).WaitForExit(30000), "the installer ends");
         var installed = sandbox.Data("Programs", "GoyGoy", "GoyGoy.exe");
-        new AppConfig { ServerUrl = "http://127.0.0.1:5000" }.Save();
+        Process.Start("pkill", "-f " + installed)!.WaitForExit();
+        new AppConfig { ServerUrl = "http://chat.example:5000" }.Save();
 
         sandbox.Run(installed, "--uninstall");
         Sandbox.Eventually(() => Process.Start("xdotool", "search --name ^GoyGoy$ key --window %1 Return")!.WaitForExit(5000)
             && !Directory.Exists(Path.GetDirectoryName(installed)), "Yes is answered and the install folder removed");
         Assert.False(Directory.Exists(Path.Combine(sandbox.Dir, UninstallEntry)));
-        Assert.Equal("http://127.0.0.1:5000", AppConfig.Load().ServerUrl);
+        Assert.Equal("http://chat.example:5000", AppConfig.Load().ServerUrl);
     }
 }

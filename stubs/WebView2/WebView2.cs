@@ -41,13 +41,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string? userDataFolder, CoreWebView2EnvironmentOptions? options)
-        {
-            UserDataFolder = userDataFolder;
-            Options = options;
-        }
+        private CoreWebView2Environment(CoreWebView2EnvironmentOptions? options) => Options = options;
 
-        public string? UserDataFolder { get; }
         public CoreWebView2EnvironmentOptions? Options { get; }
 
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null,
@@ -55,7 +50,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (userDataFolder != null)
                 Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder, options));
+            return Task.FromResult(new CoreWebView2Environment(options));
         }
     }
 
