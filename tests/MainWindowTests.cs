@@ -24,7 +24,7 @@ public class MainWindowTests
         using var outside = new Site(new());
         using var site = new Site(new()
         {
-            ["/Home/App"] = "<title>Chat</title><a href=\"/invite/abc\" target=\"_blank\">invite</a>"
+            ["/Home/App"] = "<title>Chat</title><a href=\"/invite/abc\" target=\"_blank\">invite</a><a href=\"file:///etc/hostname\">file</a>"
                 + $"<a href=\"{outside.Url}/page\">page</a><a href='{outside.Url}/window' target='_blank'>window</a>",
             ["/invite/abc"] = "<p>An invite with no title</p>",
         });
@@ -35,9 +35,10 @@ public class MainWindowTests
         var form = Ui.Show(() => new MainForm(new AppConfig { ServerUrl = site.Url }, null));
         Sandbox.Eventually(() => Ui.On(form, () => form.Text) == "Chat", "the chat page is shown");
 
+        Click(form, "file");
         Click(form, "page");
         Click(form, "window");
-        Sandbox.Eventually(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, "both links are handed on");
+        Sandbox.Eventually(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, "both web links are handed on");
         Assert.Equal(new[] { outside.Url + "/page", outside.Url + "/window" }, File.ReadAllLines(opened));
         Assert.Empty(outside.Requests);
         Assert.Equal("Chat", Ui.On(form, () => form.Text));

@@ -54,9 +54,13 @@ public class ProgramTests
         new AppConfig { ServerUrl = "http://chat.example:5000" }.Save();
 
         sandbox.Run(installed, "--uninstall");
-        Sandbox.Eventually(() => Process.Start("xdotool", "search --name ^GoyGoy$ key --window %1 Return")!.WaitForExit(5000)
-            && !Directory.Exists(Path.GetDirectoryName(installed)), "Yes is answered and the install folder removed");
-        Assert.False(Directory.Exists(Path.Combine(sandbox.Dir, UninstallEntry)));
+        var entry = Path.Combine(sandbox.Dir, UninstallEntry);
+        Sandbox.Eventually(() => !Directory.Exists(entry) || PressEnter() && !Directory.Exists(entry), "Yes is answered and the uninstall entry deleted");
+        Thread.Sleep(4000);
+        Assert.True(Directory.Exists(Path.GetDirectoryName(installed)), "the install folder waits until the app has closed its last message");
+        Sandbox.Eventually(() => PressEnter() && !Directory.Exists(Path.GetDirectoryName(installed)), "the message is closed and the install folder removed");
         Assert.Equal("http://chat.example:5000", AppConfig.Load().ServerUrl);
     }
+
+    private static bool PressEnter() => Process.Start("xdotool", "search --name ^GoyGoy$ key --window %1 Return")!.WaitForExit(5000);
 }

@@ -77,13 +77,14 @@ public static class Installer
             try { if (File.Exists(shortcut)) File.Delete(shortcut); } catch { }
         try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false); } catch { }
 
+        MessageBox.Show("GoyGoy kaldırıldı.", AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+        // Mesaj kapatıldıktan sonra başlatılır: iki saniye içinde bu süreç biter ve exe klasörü kilitlemez.
         Process.Start(new ProcessStartInfo("cmd.exe", $"/c timeout /t 2 /nobreak >nul & rmdir /s /q \"{InstallDir}\"")
         {
             CreateNoWindow = true,
             UseShellExecute = false,
         });
-
-        MessageBox.Show("GoyGoy kaldırıldı.", AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     /// <summary>Kendimiz hariç kurulu exe'den çalışan GoyGoy süreçlerini kapatır (güncelleme).</summary>

@@ -121,6 +121,9 @@ public class MainForm : Form
 
     private static void OpenExternal(string url)
     {
+        // Yalnızca web adresleri tarayıcıya gider; dosya yolları ve özel protokoller kabuğa verilmez.
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            return;
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch
         {
